@@ -1,0 +1,53 @@
+using System;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+
+using GuardNet;
+
+namespace Sellerix.QueueExtensions.Queue
+{
+    internal class DefaultBackgroundTaskQueue<TEnum> : IBackgroundTaskQueue
+        where TEnum : struct, IConvertible
+    {
+        private readonly TEnum _name;
+
+        /// <summary>
+        /// Unbounded, so writes never wait for space; queued items are kept until they are read.
+        /// </summary>
+        private readonly Channel<Func<System.Threading.CancellationToken, Task>> _queue =
+            Channel.CreateUnbounded<Func<System.Threading.CancellationToken, Task>>();
+
+        internal DefaultBackgroundTaskQueue(TEnum name)
+        {
+            _name = name;
+        }
+
+        public string QueueName
+        {
+            get
+            {
+                // Lookups compare this string with the invariant-culture name of the value, so
+                // both must format the value the same way.
+                return _name.ToString();
+            }
+        }
+
+        async ValueTask IBackgroundTaskQueue.EnqueueBackgroundWorkItemAsync(
+            Func<System.Threading.CancellationToken, Task> workItem,
+            System.Threading.CancellationToken cancellationToken)
+        {
+            Guard.NotNull(workItem, nameof(workItem));
+
+            // The cancellation token only cancels this write; it does not reach the work item.
+            await _queue.Writer.WriteAsync(workItem, cancellationToken);
+        }
+
+        async ValueTask<Func<System.Threading.CancellationToken, Task>> IBackgroundTaskQueue.DequeueBackgroundWorkItemAsync(
+            System.Threading.CancellationToken cancellationToken)
+        {
+            var workItem = await _queue.Reader.ReadAsync(cancellationToken);
+
+            return workItem;
+        }
+    }
+}
