@@ -189,7 +189,7 @@ namespace Sellerix.QueueExtensions.Tests
         }
 
         [Fact]
-        public async Task UnobservedFailure_EndsOnlyThatQueuesLoop()
+        public async Task UnobservedFailure_EndsOnlyThatQueuesLoopAndThenFailsTheService()
         {
             using var host = Build<TwoQueues>(observe: false);
             await host.StartAsync();
@@ -204,24 +204,32 @@ namespace Sellerix.QueueExtensions.Tests
             await Task.Delay(100);
             Assert.False(laterRan);
             Assert.False(host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+
+            // The failure is not lost: once the other loop ends, it fails the service.
+            await host.StopAsync();
+            Assert.True(((QueueHostedService)host.Services.GetRequiredService<IHostedService>()).ExecuteTask.IsFaulted);
         }
 
         [Fact]
-        public async Task StoppingTheHost_CancelsTheTokenARunningJobWasGiven()
+        public async Task StoppingTheHost_CancelsTheTokenARunningJobWasGivenAndWaitsForTheJob()
         {
             using var host = Build<TwoQueues>(observe: true);
             await host.StartAsync();
             var started = new TaskCompletionSource<CancellationToken>();
-            await Enqueue(host, TwoQueues.First, token =>
+            var finished = false;
+            await Enqueue(host, TwoQueues.First, async token =>
             {
                 started.SetResult(token);
-                return Task.Delay(Timeout.Infinite, token);
+                await Task.WhenAny(Task.Delay(Timeout.Infinite, token));
+                await Task.Delay(50);
+                finished = true;
             });
 
             var given = await started.Task.WaitAsync(Bound);
             Assert.False(given.IsCancellationRequested);
             await host.StopAsync();
             Assert.True(given.IsCancellationRequested);
+            Assert.True(finished);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace Sellerix.QueueExtensions.Queue
             await Task.WhenAll(
                 _taskQueueList.Select(async taskQueue =>
                 {
-                    return await new TaskFactory(TaskScheduler.Current).StartNew(async () =>
+                    await new TaskFactory(TaskScheduler.Current).StartNew(async () =>
                     {
                         while (!stoppingToken.IsCancellationRequested)
                         {
@@ -56,7 +56,7 @@ namespace Sellerix.QueueExtensions.Queue
                                     throw;
                             }
                         }
-                    }, stoppingToken);
+                    }, stoppingToken).Unwrap();
                 })
             );
         }
