@@ -45,9 +45,7 @@ namespace Sellerix.QueueExtensions.Queue
         async ValueTask<Func<System.Threading.CancellationToken, Task>> IBackgroundTaskQueue.DequeueBackgroundWorkItemAsync(
             System.Threading.CancellationToken cancellationToken)
         {
-            var workItem = await _queue.Reader.ReadAsync(cancellationToken);
-
-            return workItem;
+            return await _queue.Reader.ReadAsync(cancellationToken);
         }
     }
 }
