@@ -1,9 +1,13 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 
 using GuardNet;
 
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 using Sellerix.EnumerableExtensions;
 using Sellerix.QueueExtensions.Queue;
@@ -37,7 +41,7 @@ namespace Sellerix.QueueExtensions
 
             // The hosted service runs the jobs; only one hosted service is registered however many
             // queues there are.
-            return services.AddSingleton<Microsoft.Extensions.Hosting.IHostedService, QueueHostedService>();
+            return services.AddSingleton<IHostedService, QueueHostedService>();
         }
 
         /// <summary>
@@ -48,7 +52,7 @@ namespace Sellerix.QueueExtensions
         /// <param name="unobservedTaskExceptionHandler"></param>
         public static IServiceCollection AddBackgroundQueue<TEnum>(
             this IServiceCollection services,
-            EventHandler<System.Threading.Tasks.UnobservedTaskExceptionEventArgs> unobservedTaskExceptionHandler)
+            EventHandler<UnobservedTaskExceptionEventArgs> unobservedTaskExceptionHandler)
             where TEnum : struct, IConvertible
         {
             Enum.GetValues(typeof(TEnum))
@@ -61,12 +65,12 @@ namespace Sellerix.QueueExtensions
 
             // This uses a factory rather than type registration, so that the failure handler can
             // be attached before the container hands out the service.
-            return services.AddSingleton<Microsoft.Extensions.Hosting.IHostedService, QueueHostedService>(
+            return services.AddSingleton<IHostedService, QueueHostedService>(
                 serviceProvider =>
                 {
                     var service = new QueueHostedService(
                         serviceProvider.GetServices<IBackgroundTaskQueue>(),
-                        serviceProvider.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()
+                        serviceProvider.GetService<ILoggerFactory>()
                     );
 
                     // Attached once, when the singleton is built; the handler lives as long as the
@@ -96,7 +100,7 @@ namespace Sellerix.QueueExtensions
                 .GetServices<IBackgroundTaskQueue>()
                 .FirstOrDefault(
                     x => x.QueueName == name.ToString(
-                             System.Globalization.CultureInfo.InvariantCulture)
+                             CultureInfo.InvariantCulture)
                 );
         }
     }

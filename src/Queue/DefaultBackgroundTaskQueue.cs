@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 
@@ -14,8 +15,8 @@ namespace Sellerix.QueueExtensions.Queue
         /// <summary>
         /// Unbounded, so writes never wait for space; queued items are kept until they are read.
         /// </summary>
-        private readonly Channel<Func<System.Threading.CancellationToken, Task>> _queue =
-            Channel.CreateUnbounded<Func<System.Threading.CancellationToken, Task>>();
+        private readonly Channel<Func<CancellationToken, Task>> _queue =
+            Channel.CreateUnbounded<Func<CancellationToken, Task>>();
 
         internal DefaultBackgroundTaskQueue(TEnum name)
         {
@@ -33,8 +34,8 @@ namespace Sellerix.QueueExtensions.Queue
         }
 
         async ValueTask IBackgroundTaskQueue.EnqueueBackgroundWorkItemAsync(
-            Func<System.Threading.CancellationToken, Task> workItem,
-            System.Threading.CancellationToken cancellationToken)
+            Func<CancellationToken, Task> workItem,
+            CancellationToken cancellationToken)
         {
             Guard.NotNull(workItem, nameof(workItem));
 
@@ -42,8 +43,8 @@ namespace Sellerix.QueueExtensions.Queue
             await _queue.Writer.WriteAsync(workItem, cancellationToken);
         }
 
-        async ValueTask<Func<System.Threading.CancellationToken, Task>> IBackgroundTaskQueue.DequeueBackgroundWorkItemAsync(
-            System.Threading.CancellationToken cancellationToken)
+        async ValueTask<Func<CancellationToken, Task>> IBackgroundTaskQueue.DequeueBackgroundWorkItemAsync(
+            CancellationToken cancellationToken)
         {
             return await _queue.Reader.ReadAsync(cancellationToken);
         }
